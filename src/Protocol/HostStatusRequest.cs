@@ -1,0 +1,6 @@
+namespace RC.Shared.Protocol;
+
+/// <summary>
+/// Client polls host online status.
+/// </summary>
+public record HostStatusRequest(string[] HostIds);

@@ -1,0 +1,6 @@
+namespace RC.Shared.Protocol;
+
+/// <summary>
+/// Host online status response.
+/// </summary>
+public record HostStatusResponse(string[] OnlineIds);

@@ -1,0 +1,6 @@
+namespace RC.Shared.Protocol;
+
+/// <summary>
+/// ICE candidate relay message.
+/// </summary>
+public record IceCandidateMessage(string Candidate, string SdpMid, int SdpMLineIndex);
