@@ -1,4 +1,4 @@
-namespace TORVATIA.Shared.Wake;
+namespace RC.Shared.Wake;
 public sealed record WakeAddress(string Address,int PrefixLength);
 /// <summary>
 /// Evidence defaults to an unknown notice until inspected; Label shows MAC, Id and link state in
