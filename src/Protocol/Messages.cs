@@ -9,7 +9,7 @@ public record TrialExpiredMessage();
 public record HostConfigMessage(
     long MaxFileSizeBytes,
     bool SupportsRestart = false,
-    QuickSupportPermissions? QuickSupport = null,
+    QuickSupportConsent? QuickSupport = null,
     bool SupportsChunkCompression = false,
     bool SupportsH264 = false,
     bool SupportsResumableTransfer = false);

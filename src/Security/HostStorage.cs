@@ -51,7 +51,7 @@ public static class HostStorage
             WindowsPrivateStorage.EnsureDirectory(
                 destinationLogs,
                 includeCurrentUser,
-                inheritable: false
+                allowTraversal: false
             );
             foreach (var log in Directory.EnumerateFiles(sourceLogs))
             {
