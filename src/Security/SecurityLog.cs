@@ -15,13 +15,9 @@ public static class SecurityLog
     {
         string[] markers = ["generated random password:", "HashHead=", "expected=", "got="];
 
-        foreach (var marker in markers)
-        {
-            var index = line.IndexOf(marker, StringComparison.OrdinalIgnoreCase);
-            if (index >= 0)
-                return line[..index] + "[credential redacted]";
-        }
-
-        return line;
+        // The earliest marker in the line hides the rest of it, whichever marker it is.
+        var index = markers.Select(marker => line.IndexOf(marker, StringComparison.OrdinalIgnoreCase))
+            .Where(found => found >= 0).DefaultIfEmpty(-1).Min();
+        return index >= 0 ? line[..index] + "[credential redacted]" : line;
     }
 }
