@@ -111,7 +111,8 @@ public sealed class FileTransferTests : IDisposable
     }
 
     private const int ChunkSize = 4;
-    private static readonly byte[] Whole = Enumerable.Range(1, 40).Select(i => (byte)i).ToArray();
+    private static byte[] Bytes(int count) => Enumerable.Range(1, count).Select(i => (byte)i).ToArray();
+    private static readonly byte[] Whole = Bytes(40);
     private static readonly string Sha = Convert.ToHexStringLower(SHA256.HashData(Whole));
 
     private FileTransferResumeQuery Query(string name, string transferId = "transfer-1") =>
@@ -120,7 +121,7 @@ public sealed class FileTransferTests : IDisposable
     private FileTransferResumeQuery Staged(string name, int partialBytes)
     {
         var query = Query(name);
-        Write(query.ResumeKey + ".part", Enumerable.Range(1, partialBytes).Select(i => (byte)i).ToArray());
+        Write(query.ResumeKey + ".part", Bytes(partialBytes));
         return query;
     }
 
