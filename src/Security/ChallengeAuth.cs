@@ -81,7 +81,15 @@ public static class ChallengeAuth
         var expectedResponseBase64 = ComputeResponse(challengeBase64, storedPasswordHash);
 
         var expectedBytes = Convert.FromBase64String(expectedResponseBase64);
-        var actualBytes = Convert.FromBase64String(responseBase64);
+        byte[] actualBytes;
+        try
+        {
+            actualBytes = Convert.FromBase64String(responseBase64);
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
 
         return CryptographicOperations.FixedTimeEquals(expectedBytes, actualBytes);
     }

@@ -18,6 +18,7 @@ public class SecurityTests
         Assert.True(ChallengeAuth.VerifyResponse(challenge, ChallengeAuth.ComputeResponse(challenge, StoredHash), StoredHash));
         Assert.False(ChallengeAuth.VerifyResponse(challenge,
             ChallengeAuth.ComputeResponse(challenge, SHA256.HashData("wrong"u8)), StoredHash));
+        Assert.False(ChallengeAuth.VerifyResponse(challenge, "not*base64", StoredHash));
     }
 
     private static string Challenge(int length, long secondsAgo)
