@@ -16,4 +16,4 @@ public record TransferOwnerRequest(long Revision, int MembershipId);
 /// <summary>
 /// Description is optional: StringLength accepts null and only caps set values at 1000 characters.
 /// </summary>
-public record NamedOrganizationRequest(long Revision, [Required, StringLength(120)] string Name, [StringLength(1000)] string Description);
+public record NamedOrganizationRequest(long Revision, [Required, StringLength(120)] string Name, [StringLength(1000)] string? Description);

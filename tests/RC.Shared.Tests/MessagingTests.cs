@@ -1,4 +1,10 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 using RC.Shared.Protocol;
 
 namespace RC.Shared.Tests;
@@ -25,6 +31,17 @@ public class MessagingTests
         var envelope = new DataChannelEnvelope(MessageType.MouseMove, "{not json");
 
         Assert.ThrowsAny<JsonException>(() => envelope.Unwrap<InputMouseMove>());
+    }
+
+    [Fact]
+    public void NamedOrganizationRequestWithoutDescriptionPassesModelValidation()
+    {
+        var services = new ServiceCollection().AddLogging().AddControllers().Services.BuildServiceProvider();
+        var context = new ActionContext(new DefaultHttpContext { RequestServices = services }, new RouteData(), new ActionDescriptor());
+
+        services.GetRequiredService<IObjectModelValidator>().Validate(context, null, "", new NamedOrganizationRequest(1, "Ops", null));
+
+        Assert.True(context.ModelState.IsValid);
     }
 
     [Fact]
