@@ -69,6 +69,9 @@ public sealed class WakeRelaySender : IDisposable {
       return Ack(ex.Count > 0 ? "WOL-SEND-FAILED" :
         ex.Cancelled ? (cancellationToken.IsCancellationRequested ? "WOL-CANCELLED" : "WOL-TIMEOUT") :
         "WOL-UNAVAILABLE", ex.Count);
+    } catch {
+      seen.Remove(command.AttemptId);
+      throw;
     }
     } finally {
       gate.Release();
