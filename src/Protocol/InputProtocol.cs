@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace RC.Shared.Protocol;
 
 // ── Input events (sent via DataChannel from Viewer ? Agent) ──

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using RC.Shared.Protocol;
 
 namespace RC.Shared.Protocol;
 
