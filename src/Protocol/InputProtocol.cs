@@ -1,6 +1,6 @@
 namespace RC.Shared.Protocol;
 
-// ── Input events (sent via DataChannel from Viewer ? Agent) ──
+// ── Input events (sent via DataChannel from Viewer → Agent) ──
 
 public record InputMouseMove(double NormalizedX, double NormalizedY);
 public record InputMouseButton(int Button, bool IsDown, double NormalizedX, double NormalizedY);

@@ -1,6 +1,6 @@
 namespace RC.Shared.Protocol;
 
-/// <summary>Wire codec declared in a <see cref="ScreenPacketType.FrameBegin"/> packet.</summary>
+/// <summary>Wire codec declared in a <see cref="ScreenPacketType.ImageRect"/> packet.</summary>
 public enum ScreenImageCodec : byte
 {
     /// <summary>Image payloads are JPEG.</summary>
