@@ -94,7 +94,7 @@ public static class ScreenWireProtocol {
     }
 
     public static ScreenUpdateOperation ParseOperation(ReadOnlySpan<byte> packet) {
-        if (!TryReadHeader(packet, out ScreenPacketType type, out int sequence)) throw new InvalidDataException("Invalid screen packet header.");
+        if (!TryReadHeader(packet, out ScreenPacketType type, out _)) throw new InvalidDataException("Invalid screen packet header.");
         // Only rectangle operations are parsed here; FrameBegin and FrameEnd reach the default arm
         // and throw.
         return type switch {
